@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -27,7 +28,7 @@ namespace ObdaNex
         private bool DownloadComplete = false;
 
         private WebClient webClient = new WebClient();
-        private Uri TorviLix_uri = new Uri("https://www.remote-vendor.example/downloads/TorviLix.zip");
+        private Uri TorviLix_uri = new Uri(ConfigurationManager.AppSettings["TorviLix_uri"]);
 
         public FrmMain()
         {
@@ -162,7 +163,7 @@ namespace ObdaNex
                 }
 
                 //Testing connection to update server or website
-                if (!await PingAddressAsync("www.remote-vendor.example"))
+                if (!await PingAddressAsync(TorviLix_uri.Host))
                 {
                     if (OnlyInstall || ForceUpdate)
                     {
