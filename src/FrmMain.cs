@@ -163,7 +163,7 @@ namespace ObdaNex
                 }
 
                 //Testing connection to update server or website
-                if (!await PingAddressAsync(TorviLix_uri.Host))
+                if (!await PingAddressAsync(TorviLix_uri.Host) && !RequestAddress(TorviLix_uri))
                 {
                     if (OnlyInstall || ForceUpdate)
                     {
@@ -324,6 +324,24 @@ namespace ObdaNex
                 else
                 {
                     return false;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private bool RequestAddress(Uri address)
+        {
+            try
+            {
+                WebRequest request = WebRequest.Create(address);
+                request.Method = "HEAD";
+                request.Timeout = 5000;
+                using (request.GetResponse())
+                {
+                    return true;
                 }
             }
             catch (Exception)

@@ -57,6 +57,9 @@ namespace ObdaNex.Tests
     public sealed class LauncherTests : IClassFixture<UpdateServer>, IDisposable
     {
         private const string Unreachable = "http://torvilix.invalid/downloads/TorviLix.zip";
+        // Starts the update server (script $0, port $1) and the launcher in a network of their own, whose 127.0.0.1 answers no ping.
+        private const string NoPingNetwork = "ip link set lo up && sysctl -qw net.ipv4.icmp_echo_ignore_all=1 && { bash \"$0\" $1 >/dev/null 2>&1 & until (: </dev/tcp/127.0.0.1/$1) 2>/dev/null; do sleep 0.2; done; shift; \"$@\"; }";
+        private bool pingBlocked = false;
         private readonly UpdateServer server;
         private readonly string root = Directory.CreateTempSubdirectory("obdanex").FullName;
         private readonly List<Process> oldClients = new List<Process>();
@@ -108,6 +111,12 @@ namespace ObdaNex.Tests
             Assert.Equal(0, run.ExitCode);
             Assert.Empty(run.ClientArgs);
             Assert.True(File.Exists(kept));
+
+            Directory.Delete(VendorDirectory, true);
+            pingBlocked = true;
+            run = Launch(server.PackageUri, null, "install");
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(["false", run.Exe, "true", "false"], run.ClientArgs.Skip(1));
         }
 
         [Fact]
@@ -191,7 +200,8 @@ namespace ObdaNex.Tests
             Assert.Contains(uri, config);
             File.WriteAllText(exe + ".config", config);
 
-            var info = new ProcessStartInfo("mono", [exe, .. args]) { RedirectStandardOutput = true };
+            string[] command = pingBlocked ? ["unshare", "--net", "--pid", "--kill-child", "bash", "-c", NoPingNetwork, Path.Combine(UpdateServer.RepoRoot, "stubs", "update-server.sh"), new Uri(uri).Port.ToString(), "mono", exe, .. args] : ["mono", exe, .. args];
+            var info = new ProcessStartInfo(command[0], command[1..]) { RedirectStandardOutput = true };
             foreach (string name in info.Environment.Keys.Where(name => name.StartsWith("XDG_")).ToList())
             {
                 info.Environment.Remove(name);
