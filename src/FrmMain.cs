@@ -26,6 +26,7 @@ namespace ObdaNex
         private bool ForceUpdate = false;
 
         private bool DownloadComplete = false;
+        private Exception DownloadError = null;
 
         private WebClient webClient = new WebClient();
         private Uri TorviLix_uri = new Uri(ConfigurationManager.AppSettings["TorviLix_uri"]);
@@ -65,6 +66,7 @@ namespace ObdaNex
 
         private void WebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            DownloadError = e.Error;
             DownloadComplete = true;
         }
 
@@ -289,6 +291,11 @@ namespace ObdaNex
                     await Task.Delay(100);
                 }
 
+                if (DownloadError != null)
+                {
+                    throw DownloadError;
+                }
+
                 if (File.Exists(TorviLixDirectory + @"\SOLconnect.zip"))
                 {
                     Action action = () => {
@@ -315,15 +322,17 @@ namespace ObdaNex
         {
             try
             {
-                Ping pingTest = new Ping();
-                PingReply reply = await pingTest.SendPingAsync(address, 1000);
-                if (reply.Status == IPStatus.Success)
+                using (Ping pingTest = new Ping())
                 {
-                    return true;
-                }
-                else
-                {
-                    return false;
+                    PingReply reply = await pingTest.SendPingAsync(address, 1000);
+                    if (reply.Status == IPStatus.Success)
+                    {
+                        return true;
+                    }
+                    else
+                    {
+                        return false;
+                    }
                 }
             }
             catch (Exception)
