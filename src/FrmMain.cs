@@ -112,7 +112,6 @@ namespace ObdaNex
                     CallingPID = Convert.ToInt32(CliAr[1]);
                     try
                     {
-                        var procById = Process.GetProcessById(CallingPID);
                         TorviLix_old_Directory = Path.GetDirectoryName(Process.GetProcessById(CallingPID).MainModule.FileName);
                     }
                     catch (Exception)
