@@ -365,33 +365,33 @@ namespace ObdaNex
                 //Start TorviLix
                 if (File.Exists(TorviLixDirectory + @"\SOLconnect.exe"))
                 {
-                    string ArgC = Process.GetCurrentProcess().Id.ToString();
+                    string Arguments = Process.GetCurrentProcess().Id.ToString();
                     if (TorviLixUpdate)
                     {
-                        ArgC = ArgC + " true" + @" """ + ObdaNexFile + @"""";
+                        Arguments = Arguments + " true" + @" """ + ObdaNexFile + @"""";
                     }
                     else
                     {
-                        ArgC = ArgC + " false" + @" """ + ObdaNexFile + @"""";
+                        Arguments = Arguments + " false" + @" """ + ObdaNexFile + @"""";
                     }
                     if (OnlyInstall || ForceUpdate)
                     {
-                        ArgC += @" true";
+                        Arguments += @" true";
                     }
                     else
                     {
-                        ArgC += @" false";
+                        Arguments += @" false";
                     }
                     if (TorviLix_old_Directory != String.Empty)
                     {
-                        ArgC += @" true";
+                        Arguments += @" true";
                     }
                     else
                     {
-                        ArgC += @" false";
+                        Arguments += @" false";
                     }
 
-                    Process.Start(TorviLixDirectory + @"\SOLconnect.exe", ArgC);
+                    Process.Start(TorviLixDirectory + @"\SOLconnect.exe", Arguments);
                 }
                 else
                 {
