@@ -57,8 +57,9 @@ namespace ObdaNex.Tests
     public sealed class LauncherTests : IClassFixture<UpdateServer>, IDisposable
     {
         private const string Unreachable = "http://torvilix.invalid/downloads/TorviLix.zip";
-        // Starts the update server (script $0, port $1) and the launcher in a network of their own, whose 127.0.0.1 answers no ping.
-        private const string NoPingNetwork = "ip link set lo up && sysctl -qw net.ipv4.icmp_echo_ignore_all=1 && { bash \"$0\" $1 >/dev/null 2>&1 & until (: </dev/tcp/127.0.0.1/$1) 2>/dev/null; do sleep 0.2; done; shift; \"$@\"; }";
+        // Starts the update server (script $0, port $1) and the launcher in a network of their own, whose 127.0.0.1 answers no ping;
+        // stops the server when the launcher ends, and leaves the client it started running.
+        private const string NoPingNetwork = "ip link set lo up && sysctl -qw net.ipv4.icmp_echo_ignore_all=1 && { bash \"$0\" $1 >/dev/null 2>&1 & until (: </dev/tcp/127.0.0.1/$1) 2>/dev/null; do sleep 0.2; done; shift; \"$@\"; code=$?; kill $!; exit $code; }";
         private bool pingBlocked = false;
         private readonly UpdateServer server;
         private readonly string root = Directory.CreateTempSubdirectory("obdanex").FullName;
@@ -197,10 +198,13 @@ namespace ObdaNex.Tests
             }
             string exe = Path.Combine(app, "ObdaNex.exe");
             string config = Regex.Replace(File.ReadAllText(exe + ".config"), "(key=\"TorviLix_uri\" value=)\"[^\"]*\"", $"$1\"{uri}\"");
+            // Mono's WinForms at times throws in a DoubleBuffer finalizer when a window goes; this keeps that from ending the launcher with 255.
+            config = config.Replace("<runtime>", "<runtime><legacyUnhandledExceptionPolicy enabled=\"1\" />");
             Assert.Contains(uri, config);
+            Assert.Contains("legacyUnhandledExceptionPolicy", config);
             File.WriteAllText(exe + ".config", config);
 
-            string[] command = pingBlocked ? ["unshare", "--net", "--pid", "--kill-child", "bash", "-c", NoPingNetwork, Path.Combine(UpdateServer.RepoRoot, "stubs", "update-server.sh"), new Uri(uri).Port.ToString(), "mono", exe, .. args] : ["mono", exe, .. args];
+            string[] command = pingBlocked ? ["unshare", "--net", "bash", "-c", NoPingNetwork, Path.Combine(UpdateServer.RepoRoot, "stubs", "update-server.sh"), new Uri(uri).Port.ToString(), "mono", exe, .. args] : ["mono", exe, .. args];
             var info = new ProcessStartInfo(command[0], command[1..]) { RedirectStandardOutput = true };
             foreach (string name in info.Environment.Keys.Where(name => name.StartsWith("XDG_")).ToList())
             {
@@ -216,7 +220,12 @@ namespace ObdaNex.Tests
                 {
                     string window = Xdotool("search", "--sync", "--name", box).Split('\n')[0];
                     Assert.NotEqual("", window);
-                    Xdotool("windowfocus", "--sync", window, "key", "Return");
+                    // A key pressed before the box takes it is lost: press it again while the launcher runs.
+                    for (int presses = 0; presses < 10 && !launcher.HasExited; presses++)
+                    {
+                        Xdotool("windowfocus", "--sync", window, "key", "Return");
+                        launcher.WaitForExit(3000);
+                    }
                 }
                 Assert.True(launcher.WaitForExit(60000), "the launcher hangs");
             }
